@@ -20,7 +20,7 @@ namespace RaldeRia
 {
     public class DCS_100 : IDisposable
     {
-        private static Regex MillisMatcher = new Regex(@"([0-9]+(?:\.[0-9]+)?)(?:\s+)?m(?:s|sec)?", RegexOptions.Compiled);
+        private static Regex MillisMatcher = new Regex(@"([0-9]+(?:\.[0-9]+)?)(?:\s+)?m(?!icro)(?:s|sec)?", RegexOptions.Compiled);
         private static Regex MicrosMatcher = new Regex(@"([0-9]+(?:\.[0-9]+)?)(?:\s+)?(?:u|micro)s?", RegexOptions.Compiled);
         private static Regex SecondsMatcher = new Regex(@"([0-9]+(?:\.[0-9]+)?)(?:\s+)?s", RegexOptions.Compiled);
         private static Regex DefaultMatcher = new Regex(@"\s*([0-9]+)\s*", RegexOptions.Compiled);
@@ -81,6 +81,8 @@ namespace RaldeRia
         {
             if (jeanLuc != null)
                 jeanLuc.Dispose();
+            _udpClient?.Close();
+            _udpClient = null;
             if (_udpClient == null)
             {
                 if (localPort != 0)
@@ -114,7 +116,7 @@ namespace RaldeRia
                     
                     if(dex != -1)
                     {
-                        this.FirmwareVersion = int.Parse(info.FirmwareVersion.Substring(dex));
+                        this.FirmwareVersion = int.Parse(info.FirmwareVersion.Substring(dex + 1));
                     }
                     else
                     {
@@ -554,10 +556,10 @@ namespace RaldeRia
         public byte GetProfileNumber()
         {
             SendRequest("PROFILE:NUM");
-            string response = ReceiveString("");
-            if (Regex.IsMatch(response, @"INFO: Profile (\d) is"))
+            string response = ReceiveString("INFO: Profile");
+            if (Regex.IsMatch(response, @"INFO: Profile (\d+) is"))
             {
-                return byte.Parse(Regex.Match(response, @"Profile (\d) is").Groups[1].Value);
+                return byte.Parse(Regex.Match(response, @"Profile (\d+) is").Groups[1].Value);
             }
             else
                 throw new Exception("The DCS-100 did not respond to query properly.");
@@ -584,7 +586,7 @@ namespace RaldeRia
                     throw new ArgumentException("Only positive timeout values are allowed.");
 
                 _timeout = value;
-                _readTries = Math.Max(value / 20,1);
+                _readTries = Math.Max(value / 50,1);
             }
         }
 
@@ -787,7 +789,7 @@ namespace RaldeRia
                 return;
             }
             #region comm
-            else if ((!received.StartsWith("INFO") &&(!Regex.IsMatch(received,@"DE?BU?G:\s?(.*)"))))
+            else if (((!received.StartsWith("INFO") || received.StartsWith("INFO: Profile")) &&(!Regex.IsMatch(received,@"DE?BU?G:\s?(.*)"))))
             {
                 //this is data in response to a query; add it to a stack for reading.
                 
