@@ -80,9 +80,11 @@ namespace RaldeRia
         public void Connect(UInt16 localPort = 0)
         {
             if (jeanLuc != null)
+            {
                 jeanLuc.Dispose();
-            _udpClient?.Close();
-            _udpClient = null;
+                _udpClient.Close(); //Its receive may still be pending: start on a new socket.
+                _udpClient = null;
+            }
             if (_udpClient == null)
             {
                 if (localPort != 0)
