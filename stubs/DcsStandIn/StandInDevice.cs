@@ -198,7 +198,8 @@ namespace RaldeRia.Stubs
                         return;
                     }
                     _profile = slot;
-                    if (verb.StartsWith("SAVE"))
+                    bool save = verb.ToUpperInvariant() == "SAVE:PROFILE";
+                    if (save)
                     {
                         _profileChannels[slot] = Channels.Select(c => c.Copy()).ToArray();
                         _profileNames[slot] = _profileName;
@@ -208,7 +209,7 @@ namespace RaldeRia.Stubs
                         Channels = _profileChannels[slot].Select(c => c.Copy()).ToArray();
                         _profileName = _profileNames[slot];
                     }
-                    Reply(sender, command, string.Format("INFO: {0} slot {1}.", verb.StartsWith("SAVE") ? "Saved to" : "Loaded from", slot));
+                    Reply(sender, command, string.Format("INFO: {0} slot {1}.", save ? "Saved to" : "Loaded from", slot));
                     return;
             }
             HandleChannelCommand(command, verb, arg, sender);
@@ -286,7 +287,7 @@ namespace RaldeRia.Stubs
                     i + 1, c.Delay, c.PulseWidth, c.Current, c.Mode, ContinuousMaximum, StrobeMaximum, c.Edge, c.MinOffTime, c.Input, MinimumCurrent);
             }
             // The trigger map reports the last MAP:TRIGGER: its channel's input and edge (none, rising, before one).
-            var mapped = _mappedChannel == 0 ? new ChannelState { Edge = 1 } : Channels[_mappedChannel - 1];
+            var mapped = _mappedChannel == 0 ? new ChannelState() : Channels[_mappedChannel - 1];
             return text.AppendFormat("<trigger_map edge=\"{0}\" channel=\"{1}\"/></channelConfig>", mapped.Edge, mapped.Input).ToString();
         }
 
