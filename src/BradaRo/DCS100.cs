@@ -39,14 +39,15 @@ namespace RaldeRia
 
 				public static string Read(this UdpClient me)
 				{
-						var t = me.ReceiveAsync();
 						//Use a timeout here to allow this method to perform synchronously
 						//  while still returning instead of holding until data becomes available.
-						if (!t.Wait(800))
+						//  Wait before receiving, so that no receive is left pending to take a later reply.
+						if (!me.Client.Poll(800000, SelectMode.SelectRead))
 						{
 								throw new IOException(
 										"The target did not respond over UDP within 0.5 seconds.");
 						}
+						var t = me.ReceiveAsync();
 						return Encoding.ASCII.GetString(t.Result.Buffer);
 				}
 

@@ -100,6 +100,7 @@ public class JobTests
 
         dcs.Dispose();
         Assert.False(dcs.IsConnected);
+        new UdpClient(47777).Dispose(); // its socket was closed
     }
 
     [Fact]
@@ -256,16 +257,20 @@ public class JobTests
     }
 
     [Fact]
-    public void SilenceAfterGetConfigurationRaisesTimedOutError()
+    public void SilenceAfterConnectOrGetConfigurationRaisesTimedOutError()
     {
         using var device = new StandInDevice(IPAddress.Loopback) { Silent = true };
         using var dcs = Connect();
         string message = null;
         dcs.Error += (s, e) => message = e.Message;
 
-        dcs.GetConfiguration();
+        WaitFor(() => message != null, 13000); // Connect arms the watchdog
+        Assert.Contains("timed out", message);
 
-        WaitFor(() => message != null, 25000);
+        message = null;
+        dcs.GetConfiguration();
+        dcs.GetConfiguration(); // and each read-back arms it again
+        WaitFor(() => message != null, 13000);
         Assert.Contains("timed out", message);
     }
 

@@ -74,7 +74,7 @@ namespace RaldeRia
 
         ~DCS_100()
         {
-            Disconnect();
+            Dispose(disposing: false);
         }
 
         public void Connect(UInt16 localPort = 0)
@@ -85,7 +85,7 @@ namespace RaldeRia
                 _udpClient.Close(); //Its receive may still be pending: start on a new socket.
                 _udpClient = null;
             }
-            if (_udpClient == null)
+            if (_udpClient == null || _udpClient.Client == null) //None yet, or closed by Disconnect.
             {
                 if (localPort != 0)
                 {
@@ -136,7 +136,8 @@ namespace RaldeRia
                 this.Lighthead = info.Lighthead;
                 _connected = true;
                 jeanLuc = ObservableExtensions.Subscribe((Observable.FromAsync(_udpClient.ReceiveAsync)), UDPDataRx);
-                keepAliveTimer = new Timer(11000);
+                keepAliveTimer.Stop(); //Restart the watchdog for this connection.
+                keepAliveTimer.Start();
             }
             catch (ArgumentException)
             {
@@ -155,6 +156,8 @@ namespace RaldeRia
                 SendString("DISCONNECT;");
             if (jeanLuc != null)
                 jeanLuc.Dispose();
+            if (_udpClient != null)
+                _udpClient.Close();
             if (keepAliveTimer != null)
                 keepAliveTimer.Stop();
             
@@ -512,7 +515,7 @@ namespace RaldeRia
             else
             {
                 keepAliveTimer.Stop();
-                keepAliveTimer.Stop();
+                keepAliveTimer.Start();
             }
 
             return config;
