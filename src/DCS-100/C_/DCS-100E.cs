@@ -83,9 +83,8 @@ namespace RaldeRia
             {
                 jeanLuc.Dispose();
                 _udpClient.Close(); //Its receive may still be pending: start on a new socket.
-                _udpClient = null;
             }
-            if (_udpClient == null || _udpClient.Client == null) //None yet, or closed by Disconnect.
+            if (_udpClient == null || _udpClient.Client == null) //None yet, or closed.
             {
                 if (localPort != 0)
                 {
