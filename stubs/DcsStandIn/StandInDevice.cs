@@ -1,6 +1,6 @@
 // Stand-in for a DCS-100E / DCS-103E lighting controller, which can't be had here.
 // It answers the RaldeRia library's UDP commands on port 7777 from a simulated device state,
-// in the forms that src/DCS-100/C_/DCS-100E.cs and src/BradaRo/DCS_100.cs parse.
+// in the forms that src/DCS_100.cs and src/DCS_Information.cs parse.
 using System;
 using System.Globalization;
 using System.Linq;
