@@ -54,7 +54,7 @@ namespace RaldeRia
         private int _timeout = 1500;
         private int _readTries = 30;
         private UInt16 remotePort = 7777;
-        private IDisposable jeanLuc; //To dispose of the UDP observer.
+        private IDisposable udpObserver; //To dispose of the UDP observer.
         private Timer keepAliveTimer;
         private volatile bool alive;
         private static Random rand = new Random();
@@ -79,9 +79,9 @@ namespace RaldeRia
 
         public void Connect(UInt16 localPort = 0)
         {
-            if (jeanLuc != null)
+            if (udpObserver != null)
             {
-                jeanLuc.Dispose();
+                udpObserver.Dispose();
                 _udpClient.Close(); //Its receive may still be pending: start on a new socket.
             }
             if (_udpClient == null || _udpClient.Client == null) //None yet, or closed.
@@ -134,7 +134,7 @@ namespace RaldeRia
                 this.Name = info.Name;
                 this.Lighthead = info.Lighthead;
                 _connected = true;
-                jeanLuc = ObservableExtensions.Subscribe((Observable.FromAsync(_udpClient.ReceiveAsync)), UDPDataRx);
+                udpObserver = ObservableExtensions.Subscribe((Observable.FromAsync(_udpClient.ReceiveAsync)), UDPDataRx);
                 keepAliveTimer.Stop(); //Restart the watchdog for this connection.
                 keepAliveTimer.Start();
             }
@@ -153,8 +153,8 @@ namespace RaldeRia
             // Dispose all of our current handlers.
             if(IsConnected)
                 SendString("DISCONNECT;");
-            if (jeanLuc != null)
-                jeanLuc.Dispose();
+            if (udpObserver != null)
+                udpObserver.Dispose();
             if (_udpClient != null)
                 _udpClient.Close();
             if (keepAliveTimer != null)
@@ -788,7 +788,7 @@ namespace RaldeRia
                 if (keepAliveTimer.Enabled)
                     keepAliveTimer.Stop();
 
-                jeanLuc.Dispose();
+                udpObserver.Dispose();
                 Disconnect();
                 return;
             }
@@ -819,10 +819,10 @@ namespace RaldeRia
                 }
             }
 
-            jeanLuc = Observable.FromAsync(_udpClient.ReceiveAsync).Subscribe(UDPDataRx);
+            udpObserver = Observable.FromAsync(_udpClient.ReceiveAsync).Subscribe(UDPDataRx);
         }
 
-        private void TripNotAlive(object bs, ElapsedEventArgs e)
+        private void TripNotAlive(object sender, ElapsedEventArgs e)
         {
             if (keepAliveTimer != null && keepAliveTimer.Enabled)
             {
@@ -878,7 +878,7 @@ namespace RaldeRia
             UdpClient client = new UdpClient();
             client.EnableBroadcast = true;
             HashSet<DCS_Information> reply = new HashSet<DCS_Information>();
-            IPAddress x = null;
+            IPAddress localAddress = null;
 
             IPEndPoint remote;
 
@@ -886,8 +886,8 @@ namespace RaldeRia
 
             foreach(var iFace in interfaces)
             {
-                x = iFace.GetIPProperties().UnicastAddresses.Where(unicastAddress => unicastAddress.Address.AddressFamily == AddressFamily.InterNetwork).FirstOrDefault()?.Address;
-                if(x != null)
+                localAddress = iFace.GetIPProperties().UnicastAddresses.Where(unicastAddress => unicastAddress.Address.AddressFamily == AddressFamily.InterNetwork).FirstOrDefault()?.Address;
+                if(localAddress != null)
                 {
                     try
                     {
@@ -897,9 +897,9 @@ namespace RaldeRia
                         }
                         else
                         {
-                            remote = new IPEndPoint(x.GetSubnetBroadcast(), port);
+                            remote = new IPEndPoint(localAddress.GetSubnetBroadcast(), port);
                         }
-                        client = new UdpClient(new IPEndPoint(x, 0));
+                        client = new UdpClient(new IPEndPoint(localAddress, 0));
                         
                         
                         client.EnableBroadcast = true;
@@ -916,7 +916,7 @@ namespace RaldeRia
                         continue;
                     }
                     client.Close();
-                    x = null;
+                    localAddress = null;
                 }
             }
             return reply.OrderBy(device => device.Name).ToList();
@@ -925,15 +925,15 @@ namespace RaldeRia
 
         public static void SetAnyDeviceName(string ip, string name)
         {
-            IPAddress x;
-            if (!(IPAddress.TryParse(ip, out x)))
+            IPAddress address;
+            if (!(IPAddress.TryParse(ip, out address)))
                 throw new ArgumentException("Given IP address is invalid.", "ip");
             if(name.Length > 31)
                 throw new ArgumentException("Device name cannot exceed 31 characters in length.", "name");
             Random r = new Random();
-            var h = r.Next(49152, 65535);
-            var client = new UdpClient(h);
-            IPEndPoint remote = new IPEndPoint(x, 7777);
+            var localPort = r.Next(49152, 65535);
+            var client = new UdpClient(localPort);
+            IPEndPoint remote = new IPEndPoint(address, 7777);
             client.Connect(remote);
             client.Write(Extensions.format("SET:DEVICE:NAME,{0};",name));
             var resp = client.Read();
@@ -952,15 +952,15 @@ namespace RaldeRia
         {
             if (deviceIP == null)
                 return;
-            IPAddress x;
-            if (!(IPAddress.TryParse(deviceIP, out x)))
+            IPAddress address;
+            if (!(IPAddress.TryParse(deviceIP, out address)))
                 throw new ArgumentException("Device's IP address is not valid.", "deviceIP");
             IPAddress setTarget;
 
             if (!(IPAddress.TryParse(setIP, out setTarget)))
                 throw new ArgumentException("IP address to set to target is not valid", "setIP");
 
-            IPEndPoint remote = new IPEndPoint(x, 7777);
+            IPEndPoint remote = new IPEndPoint(address, 7777);
             UdpClient client;
             
             client = new UdpClient();
@@ -981,11 +981,11 @@ namespace RaldeRia
         public static void SetAnyDeviceWebConfig(string deviceIP, bool enabled)
         {
             int setParameter = enabled ? 1 : 0;
-            IPAddress x;
-            if (!(IPAddress.TryParse(deviceIP, out x)))
+            IPAddress address;
+            if (!(IPAddress.TryParse(deviceIP, out address)))
                 throw new ArgumentException("Device's IP address is not valid.", "deviceIP");
 
-            IPEndPoint remote = new IPEndPoint(x, 7777);
+            IPEndPoint remote = new IPEndPoint(address, 7777);
 
             UdpClient client = new UdpClient();
             client.Connect(remote);
