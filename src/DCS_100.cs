@@ -1,4 +1,3 @@
-using RaldeRia;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -108,7 +107,7 @@ namespace RaldeRia
             try
             {
                 //Get Reply
-                DCS_Information info = DCS_Information.ReadFromUDP(ref _udpClient);
+                DCS_Information info = DCS_Information.ReadFromUDP(_udpClient);
                 if (info.FirmwareVersion == "002")
                     throw new IOException("The target is running an incompatible firmware version. Please contact Ralderia for an upgrade, or use an earlier version of this software.");
                 try
@@ -134,7 +133,7 @@ namespace RaldeRia
                 this.Name = info.Name;
                 this.Lighthead = info.Lighthead;
                 _connected = true;
-                udpObserver = ObservableExtensions.Subscribe((Observable.FromAsync(_udpClient.ReceiveAsync)), UDPDataRx);
+                udpObserver = Observable.FromAsync(_udpClient.ReceiveAsync).Subscribe(UDPDataRx);
                 keepAliveTimer.Stop(); //Restart the watchdog for this connection.
                 keepAliveTimer.Start();
             }
@@ -235,14 +234,14 @@ namespace RaldeRia
                 throw new ArgumentOutOfRangeException("Cannot enter pulse widths greater than 65.5ms");
 
             uint micros = (uint)(time.TotalMilliseconds * 1000); //1ms = 1000us
-            SendChannelCommand("SET:PLSWD", chan, (micros));
+            SendChannelCommand("SET:PLSWD", chan, micros);
             var response = ReceiveString("SIG:");
             ChannelLimits l = new ChannelLimits();
             l.Channel = chan;
             var maximumCurrent = UInt16.Parse(Regex.Match(response, "([0-9]{1,4})\\smA").Groups[1].Value);
             var minimumTimeOff = UInt32.Parse(Regex.Match(response, "([0-9]*)\\sus").Groups[1].Value);
             double pulseWidthSeconds = time.TotalMilliseconds / 1000;
-            double maximumFrequency = 1.0 / ((pulseWidthSeconds) + (minimumTimeOff * 1E-6));
+            double maximumFrequency = 1.0 / (pulseWidthSeconds + (minimumTimeOff * 1E-6));
 
             l.MaxCurrent = maximumCurrent;
             l.MaxTriggerFrequency = maximumFrequency;
@@ -710,7 +709,7 @@ namespace RaldeRia
 
         private void UDPDataRx(UdpReceiveResult urr)
         {
-            string received = Encoding.ASCII.GetString(urr.Buffer.Select(x => x < 0xA ? (byte)' ' : (byte)x).ToArray());
+            string received = Encoding.ASCII.GetString(urr.Buffer.Select(x => x < 0xA ? (byte)' ' : x).ToArray());
 
             if(received.Contains("fault condition"))
             {
@@ -908,7 +907,7 @@ namespace RaldeRia
                         
                         while(client.Available > 0)
                         {
-                            reply.Add(DCS_Information.ReadFromUDP(ref client));
+                            reply.Add(DCS_Information.ReadFromUDP(client));
                         }
                     }
                     catch(Exception)

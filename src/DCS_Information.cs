@@ -104,7 +104,7 @@ namespace RaldeRia
 								FirmwareVersion);
 				}
 
-				internal static DCS_Information ReadFromUDP(ref UdpClient udp)
+				internal static DCS_Information ReadFromUDP(UdpClient udp)
 				{
 						if (udp.Available == 0)
 								throw new System.IO.IOException("Given UDP client has no received data");

@@ -32,8 +32,8 @@ namespace RaldeRia
 				public static void WriteLine(this UdpClient me, string msg)
 				{
 						List<byte> bytes = Encoding.ASCII.GetBytes(msg).ToList();
-						bytes.Add((byte)13);
-						bytes.Add((byte)10);
+						bytes.Add(13);
+						bytes.Add(10);
 						me.Send(bytes.ToArray(), bytes.Count);
 				}
 
