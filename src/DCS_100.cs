@@ -506,15 +506,8 @@ namespace RaldeRia
                     throw new Exception("Controller returned invalid trigger map channel.");
             }
 
-            if(!keepAliveTimer.Enabled)
-            {
-                keepAliveTimer.Start();
-            }
-            else
-            {
-                keepAliveTimer.Stop();
-                keepAliveTimer.Start();
-            }
+            keepAliveTimer.Stop(); //Restart the watchdog after each read-back.
+            keepAliveTimer.Start();
 
             return config;
         }
